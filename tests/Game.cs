@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using Example;
+using UnityEngine;
+using Xunit;
+
+// Harmony patches are process-wide: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TalentTreeTweaks.Tests;
+
+/// <summary>The game started as the example starts it, with the log it prints.</summary>
+public sealed class Game : IDisposable
+{
+    private readonly StringWriter _log = new StringWriter();
+    private readonly TextWriter _console = System.Console.Out;
+
+    public Game(bool talentTree = true, bool senealApi = true)
+    {
+        System.Console.SetOut(_log);
+        Host = Program.Start(talentTree, senealApi);
+        Plugin = (Plugin)Chainloader.PluginInfos[Plugin.PluginGuid].Instance;
+    }
+
+    public Host Host { get; }
+    public Plugin Plugin { get; }
+    public string Log => _log.ToString();
+
+    /// <summary>A setting of TalentTree Tweaks, as the config file gives it.</summary>
+    public void Set<T>(string section, string key, T value) => Plugin.Config.Bind(section, key, value, "").Value = value;
+
+    /// <summary>The first frame runs Start.</summary>
+    public Game Started()
+    {
+        EngineLoop.Frame();
+        return this;
+    }
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        System.Console.SetOut(_console);
+    }
+}
