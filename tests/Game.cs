@@ -30,6 +30,13 @@ public sealed class Game : IDisposable
     /// <summary>A setting of TalentTree Tweaks, as the config file gives it.</summary>
     public void Set<T>(string section, string key, T value) => Plugin.Config.Bind(section, key, value, "").Value = value;
 
+    /// <summary>A local player is in the world.</summary>
+    public Game WithLocalPlayer()
+    {
+        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        return this;
+    }
+
     /// <summary>The first frame runs Start.</summary>
     public Game Started()
     {
@@ -40,6 +47,7 @@ public sealed class Game : IDisposable
     public void Dispose()
     {
         Host.Dispose();
+        Player.m_localPlayer = null;
         System.Console.SetOut(_console);
     }
 }
