@@ -13,19 +13,23 @@ namespace TalentTreeTweaks.Tests;
 /// <summary>The game started as the example starts it, with the log it prints.</summary>
 public sealed class Game : IDisposable
 {
-    private readonly StringWriter _log = new StringWriter();
-    private readonly TextWriter _console = System.Console.Out;
+    private static readonly StringWriter Output = new StringWriter();
+    private readonly int _from;
+
+    static Game() => System.Console.SetOut(Output);
 
     public Game(bool talentTree = true, bool senealApi = true)
     {
-        System.Console.SetOut(_log);
+        _from = Output.GetStringBuilder().Length;
         Host = Program.Start(talentTree, senealApi);
         Plugin = (Plugin)Chainloader.PluginInfos[Plugin.PluginGuid].Instance;
     }
 
     public Host Host { get; }
     public Plugin Plugin { get; }
-    public string Log => _log.ToString();
+    /// <summary>What was logged since this game started, and since the tests started.</summary>
+    public string Log => Output.ToString().Substring(_from);
+    public static string ProcessLog => Output.ToString();
 
     /// <summary>A setting of TalentTree Tweaks, as the config file gives it.</summary>
     public void Set<T>(string section, string key, T value) => Plugin.Config.Bind(section, key, value, "").Value = value;
@@ -48,6 +52,5 @@ public sealed class Game : IDisposable
     {
         Host.Dispose();
         Player.m_localPlayer = null;
-        System.Console.SetOut(_console);
     }
 }
