@@ -125,7 +125,7 @@ public class Transform : Component
     internal readonly List<Transform> Children = new List<Transform>();
     private Transform _parent;
 
-    public Transform parent { get => _parent; set => SetParent(value); }
+    public Transform parent => _parent;
 
     public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -167,13 +167,8 @@ public sealed class CanvasGroup : Behaviour
 public static class Time
 {
     public static float unscaledTime { get; private set; }
-    public static int frameCount { get; private set; }
 
-    internal static void Advance()
-    {
-        frameCount++;
-        unscaledTime += 1f / 60f;
-    }
+    internal static void Advance() => unscaledTime += 1f / 60f;
 }
 
 public static class Input
@@ -188,9 +183,8 @@ public static class Input
 
 public enum KeyCode
 {
-    None = 0, Return = 13, Escape = 27, Space = 32,
+    None = 0,
     A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-    F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
 }
 
 /// <summary>

@@ -37,6 +37,7 @@ public sealed class Texture2D : Object
         colors.CopyTo(_pixels, 0);
     }
 
+    /// <summary>Unity uploads the pixels to the graphics card here; there is none.</summary>
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
     {
     }
@@ -45,15 +46,12 @@ public sealed class Texture2D : Object
 public sealed class Sprite : Object
 {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }
-    public float pixelsPerUnit { get; private set; }
 
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
         Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight);
 
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-        new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        new Sprite { texture = texture };
 }
 
 public static class ImageConversion

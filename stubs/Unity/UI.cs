@@ -27,14 +27,12 @@ namespace UnityEngine.UI
     public class Outline : MonoBehaviour
     {
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
     }
 
     public class InputField : MonoBehaviour
     {
         public bool isFocused { get; private set; }
         public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
     }
 }
 
@@ -54,6 +52,5 @@ namespace TMPro
     {
         public bool isFocused { get; private set; }
         public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
     }
 }

@@ -16,7 +16,6 @@ public struct Vector2
     }
 
     public static Vector2 zero => new Vector2(0f, 0f);
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Rect
@@ -45,8 +44,6 @@ public struct Color : IEquatable<Color>
     }
 
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f, 1f);
-    public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
 
     public static Color Lerp(Color a, Color b, float t)
     {
