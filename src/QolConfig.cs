@@ -38,7 +38,7 @@ namespace TalentTreeTweaks
         internal static ConfigEntry<string> TalentTreeTabIcon;
 
         // TalentTree node tooltip
-        internal static ConfigEntry<bool> HideSelectButtonEnabled;
+        internal static ConfigEntry<bool> HideSelectButtonWhenMaxed;
         internal static ConfigEntry<bool> HideSelectButtonWhenUnavailable;
         internal static ConfigEntry<bool> ReleaseNodeAfterSelect;
         internal static ConfigEntry<bool> QuietPathHints;
@@ -141,7 +141,7 @@ namespace TalentTreeTweaks
                 "tree-structure",
                 "Icon of the tab: the name of any Phosphor icon (phosphoricons.com), for example tree-structure, star, sparkle, graph. Needs a game restart.");
 
-            HideSelectButtonEnabled = config.Bind(
+            HideSelectButtonWhenMaxed = config.Bind(
                 TalentTreeTooltipSection,
                 "HideSelectButtonWhenMaxed",
                 true,

@@ -40,16 +40,16 @@ namespace TalentTreeTweaks.Features
 
         internal static void Init()
         {
-            QolConfig.HideSelectButtonEnabled.SettingChanged += OnConfigChanged;
+            QolConfig.HideSelectButtonWhenMaxed.SettingChanged += OnConfigChanged;
             QolConfig.HideSelectButtonWhenUnavailable.SettingChanged += OnConfigChanged;
             RefreshConfig();
         }
 
         internal static void Shutdown()
         {
-            if (QolConfig.HideSelectButtonEnabled != null)
+            if (QolConfig.HideSelectButtonWhenMaxed != null)
             {
-                QolConfig.HideSelectButtonEnabled.SettingChanged -= OnConfigChanged;
+                QolConfig.HideSelectButtonWhenMaxed.SettingChanged -= OnConfigChanged;
             }
             if (QolConfig.HideSelectButtonWhenUnavailable != null)
             {
@@ -224,7 +224,7 @@ namespace TalentTreeTweaks.Features
         private static void OnConfigChanged(object sender, EventArgs e) { RefreshConfig(); }
         private static void RefreshConfig()
         {
-            _enabled = QolConfig.HideSelectButtonEnabled.Value || QolConfig.HideSelectButtonWhenUnavailable.Value;
+            _enabled = QolConfig.HideSelectButtonWhenMaxed.Value || QolConfig.HideSelectButtonWhenUnavailable.Value;
         }
     }
 }
