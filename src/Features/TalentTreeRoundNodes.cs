@@ -22,8 +22,8 @@ namespace TalentTreeTweaks.Features
         private static Harmony _harmony;
         private static Func<Sprite> _circleMask;
         private static Func<Sprite> _circle;
-        private static System.Reflection.FieldInfo _fill;
-        private static System.Reflection.FieldInfo _inner;
+        private static System.Reflection.FieldInfo _border;
+        private static System.Reflection.FieldInfo _background;
         private static bool _failureLogged;
         private static bool _failed;
 
@@ -73,9 +73,9 @@ namespace TalentTreeTweaks.Features
                 }
 
                 Type visualsType = build.ReturnType;
-                _fill = AccessTools.Field(visualsType, "Border");
-                _inner = AccessTools.Field(visualsType, "Background");
-                if (_fill == null || !typeof(Image).IsAssignableFrom(_fill.FieldType) || _inner == null || !typeof(Image).IsAssignableFrom(_inner.FieldType))
+                _border = AccessTools.Field(visualsType, "Border");
+                _background = AccessTools.Field(visualsType, "Background");
+                if (_border == null || !typeof(Image).IsAssignableFrom(_border.FieldType) || _background == null || !typeof(Image).IsAssignableFrom(_background.FieldType))
                 {
                     Unexpected("the node's fields are not as expected");
                     return;
@@ -105,17 +105,17 @@ namespace TalentTreeTweaks.Features
             if (_failed || __result == null) return;
             try
             {
-                Image fill = _fill.GetValue(__result) as Image;
-                Image inner = _inner.GetValue(__result) as Image;
-                Transform stack = fill != null ? fill.transform.parent : null;
+                Image border = _border.GetValue(__result) as Image;
+                Image background = _background.GetValue(__result) as Image;
+                Transform stack = border != null ? border.transform.parent : null;
                 Image stackImage = stack != null ? stack.GetComponent<Image>() : null;
-                if (stackImage == null || inner == null) return;
+                if (stackImage == null || background == null) return;
 
                 Sprite round = _circleMask.Invoke();
                 Sprite disc = _circle.Invoke();
                 if (round == null || disc == null) return; // the round sprites are missing: keep the octagons
                 stackImage.sprite = round;
-                inner.sprite = disc;
+                background.sprite = disc;
             }
             catch (Exception ex)
             {
