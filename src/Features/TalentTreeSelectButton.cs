@@ -188,8 +188,8 @@ namespace TalentTreeTweaks.Features
                 }
 
                 // the root gives back the button, one line and two separators
-                float lineY = (float)__args[1], sepH = (float)__args[2];
-                var toRemove = 2f * sepH + lineY + buttonH;
+                float lineH = (float)__args[1], sepH = (float)__args[2];
+                var toRemove = 2f * sepH + lineH + buttonH;
                 if (root != null && buttonH > 0f && buttonH < 400f)
                 {
                     var size = root.sizeDelta;
