@@ -13,7 +13,7 @@ namespace TalentTreeTweaks
     // that rely on them no-op through reflection when absent. Without this the
     // plugin can resolve before TalentTree/SeneaL-API and silently skip features.
     [BepInDependency(TalentTreeHotkey.TalentTreeGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("seneaL.valheim.api", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(TalentTreeTab.SenealApiGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInProcess("valheim.exe")]
     public sealed class Plugin : BaseUnityPlugin
     {

@@ -47,7 +47,7 @@ namespace TalentTreeTweaks.Features
         {
             if (!QolConfig.ReplaceTalentIcons.Value) return;
 
-            if (!Chainloader.PluginInfos.TryGetValue("M2Valheim.TalentTree", out PluginInfo tree) || tree == null || tree.Instance == null)
+            if (!Chainloader.PluginInfos.TryGetValue(TalentTreeHotkey.TalentTreeGuid, out PluginInfo tree) || tree == null || tree.Instance == null)
             {
                 Plugin.Log.LogInfo("TalentTree is not installed; its talent icons are left alone.");
                 return;

@@ -41,7 +41,7 @@ namespace TalentTreeTweaks.Features
         {
             if (!QolConfig.QuietAvailableNodes.Value) return;
 
-            if (!Chainloader.PluginInfos.TryGetValue("M2Valheim.TalentTree", out PluginInfo tree) || tree == null || tree.Instance == null)
+            if (!Chainloader.PluginInfos.TryGetValue(TalentTreeHotkey.TalentTreeGuid, out PluginInfo tree) || tree == null || tree.Instance == null)
             {
                 Plugin.Log.LogInfo("TalentTree is not installed; the small nodes of its tree are left alone.");
                 return;

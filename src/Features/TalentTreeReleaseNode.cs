@@ -34,7 +34,7 @@ namespace TalentTreeTweaks.Features
         /// <summary>Called once every plugin has loaded; looks up TalentTree and patches it.</summary>
         internal static void Resolve()
         {
-            if (!Chainloader.PluginInfos.TryGetValue("M2Valheim.TalentTree", out PluginInfo tree) || tree == null || tree.Instance == null)
+            if (!Chainloader.PluginInfos.TryGetValue(TalentTreeHotkey.TalentTreeGuid, out PluginInfo tree) || tree == null || tree.Instance == null)
             {
                 Plugin.Log.LogInfo("TalentTree is not installed; its node selection is left alone.");
                 return;

@@ -43,7 +43,7 @@ namespace TalentTreeTweaks.Features
         {
             if (!QolConfig.RoundMinorNodes.Value) return;
 
-            if (!Chainloader.PluginInfos.TryGetValue("M2Valheim.TalentTree", out PluginInfo tree) || tree == null || tree.Instance == null)
+            if (!Chainloader.PluginInfos.TryGetValue(TalentTreeHotkey.TalentTreeGuid, out PluginInfo tree) || tree == null || tree.Instance == null)
             {
                 Plugin.Log.LogInfo("TalentTree is not installed; its small nodes are left alone.");
                 return;

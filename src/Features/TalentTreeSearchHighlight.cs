@@ -73,7 +73,7 @@ namespace TalentTreeTweaks.Features
         internal static void Resolve()
         {
             if (!QolConfig.SearchHighlightEnabled.Value) { return; }
-            if (!Chainloader.PluginInfos.TryGetValue("M2Valheim.TalentTree", out var info)
+            if (!Chainloader.PluginInfos.TryGetValue(TalentTreeHotkey.TalentTreeGuid, out var info)
                 || info == null || info.Instance == null) { return; }
 
             try

@@ -61,7 +61,7 @@ namespace TalentTreeTweaks.Features
 
         internal static void Resolve()
         {
-            if (!Chainloader.PluginInfos.TryGetValue("M2Valheim.TalentTree", out var info)
+            if (!Chainloader.PluginInfos.TryGetValue(TalentTreeHotkey.TalentTreeGuid, out var info)
                 || info == null || info.Instance == null)
             {
                 Plugin.Log.LogInfo("TalentTree is not installed; the Select button of its tooltip is left alone.");

@@ -60,7 +60,7 @@ internal static class TalentTreeSelectionStyle
         }
 
         if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(
-                "M2Valheim.TalentTree", out var info)
+                TalentTreeHotkey.TalentTreeGuid, out var info)
             || info == null
             || info.Instance == null)
         {
