@@ -41,8 +41,7 @@ internal static class TalentTreeTab
 
         try
         {
-            var icon = QolConfig.TalentTreeTabIcon.Value;
-            _registered = SenealTabApi.Register("LansaNor.TalentTreeTweaks", icon);
+            _registered = SenealTabApi.Register(Plugin.PluginGuid, QolConfig.TalentTreeTabIcon.Value);
         }
         catch (Exception e)
         {
@@ -62,7 +61,7 @@ internal static class TalentTreeTab
         _registered = false;
         try
         {
-            SenealTabApi.Remove("LansaNor.TalentTreeTweaks");
+            SenealTabApi.Remove(Plugin.PluginGuid);
         }
         catch
         {
